@@ -1,8 +1,5 @@
 using System.Drawing;
-using System.Net.Http;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 internal class UpdateNotice : Form
 {
@@ -17,7 +14,7 @@ internal class UpdateNotice : Form
         StartPosition = FormStartPosition.CenterParent;
         AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(420, 170);
-        BackColor = System.Drawing.Color.White;
+        BackColor = Color.White;
         Font = new Font("Microsoft YaHei UI", 10F);
 
         Label info = new Label();
