@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -7,7 +8,6 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -152,7 +152,7 @@ internal static class AldarexWindow
                 if (r.ShowDialog(owner) == DialogResult.Yes)
                 {
                     reopenAfter = true;
-                    foreach (var f in new System.Collections.Generic.List<Form>(
+                    foreach (var f in new List<Form>(
                         Application.OpenForms.Cast<Form>())) f.Close();
                 }
             });
@@ -174,7 +174,7 @@ internal static class AldarexWindow
             using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
             {
                 string txt = await http.GetStringAsync(new Uri(site, "client/" + appId + ".txt"));
-                var kv = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var kv = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var line in txt.Split('\n'))
                 {
                     int eq = line.IndexOf('='); if (eq <= 0) continue;
