@@ -23,7 +23,7 @@ internal static class AldarexWindow
     internal static Icon AppIcon;
 
     private static string dataDir;
-    private static string fxDir;      // 默认 %LOCALAPPDATA%\FengxinAI
+    private static string fxDir;      // 默认 %LOCALAPPDATA%\AldarexAI
     private static string appId;
     private static string testRoot;   // 自测时从 /data: 推出发布根目录，交给安装包认领
     private static Task<CoreWebView2Environment> env; // 整个程序共用：只建一个 WebView2 环境
